@@ -21,10 +21,10 @@ namespace CatAPI {
       ModNames[harmony.Id] = modName;
       Changed();
 
-      var classAttrs = patchClass.GetFromType() ?? new List<HarmonyMethod>();
+      var classAttrs = HarmonyMethodExtensions.GetFromType(patchClass) ?? new List<HarmonyMethod>();
       foreach (var method in patchClass.GetMethods(BindingFlags.Static | BindingFlags.Public |
                                                    BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
-        var attrs = method.GetFromMethod();
+        var attrs = HarmonyMethodExtensions.GetFromMethod(method);
         if (attrs == null || attrs.Count == 0) continue;          // 不是补丁
         PatchOne(harmony, modName, options, patchClass, method, classAttrs, attrs);
       }

@@ -1,4 +1,7 @@
 namespace CatAPI {
+  /// <summary>提示的级别。</summary>
+  public enum NoticeLevel { Warning, Error }
+
   /// <summary>由 RegisterConflict 登记的冲突记录。</summary>
   internal sealed class ConflictRecord {
     public string Mod;

@@ -32,12 +32,12 @@ namespace CatAPI {
     /// 读不到该类型的老条目时返回 false，由调用方给个类型默认值。
     /// </summary>
     public bool MigrateKey<T>(string fromSection, string fromKey, string toSection, string toKey) {
-      var od = new ConfigDefinition(fromSection, fromKey);
+      var oldDefinition = new ConfigDefinition(fromSection, fromKey);
 
-      if (!Config.TryGetEntry<T>(od, out var old)) return false;
+      if (!Config.TryGetEntry<T>(oldDefinition, out var old)) return false;
       Transferred[(toSection, toKey)] = old.Value;
 
-      Config.Remove(od);
+      Config.Remove(oldDefinition);
       return true;
     }
 
